@@ -14,3 +14,6 @@ internal sealed record DeviceSettings(
     string? OllamaModel = null,
     PaddleLicence? Paddle = null,
     string? PaddleDevice = null);
+
+/// <summary>A Paddle licence key activated for one device, with the licence service's token, null while none is valid.</summary>
+internal sealed record PaddleLicence(string Device, string Key, string? Token);
