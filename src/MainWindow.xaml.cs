@@ -456,6 +456,20 @@ public partial class MainWindow:Window{
             }
         }catch(Exception error)when(error is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or ArgumentException or System.Text.Json.JsonException){RulesFeedback.Text="The backup couldn’t be opened or saved. Check the file and passphrase.";}
     }
+    /// <summary>
+    /// An empty daily limit means none; website rules are one per line, blank lines dropped.
+    /// </summary>
+    private void SaveRules(object sender,RoutedEventArgs e){
+        if(!parentUnlocked)return;
+        var limitText=DailyLimit.Text.Trim();int? limit=null;
+        if(limitText.Length!=0){if(!int.TryParse(limitText,NumberStyles.None,CultureInfo.InvariantCulture,out var minutes)||minutes is<1 or>1440){RulesFeedback.Text="Enter a daily limit from 1 to 1440 minutes, or leave it empty.";return;}limit=minutes;}
+        try{
+            var rules=new FamilyRules(ReadFields("Bedtime",BedtimeEnabled,BedtimeDays,BedtimeStart,BedtimeEnd),ReadFields("School hours",SchoolEnabled,SchoolDays,SchoolStart,SchoolEnd),[..draftApplications],limit,WebsiteRules.Text.Split('\n').Select(line=>line.Trim()).Where(line=>line.Length!=0).ToArray());
+            SaveDevice(settings with{Rules=rules});SetApplicationRules();RulesFeedback.Text=("Rules saved. "+ApplyWebRules()).Trim();
+        }
+        catch(ArgumentException error){RulesFeedback.Text=error.Message;}
+        catch(Exception error)when(error is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException){RulesFeedback.Text="Couldn’t save the rules.";}
+    }
     private void AddApplications(object sender,RoutedEventArgs e){
         if(!parentUnlocked)return;
         var picker=new OpenFileDialog{Title="Choose applications",Filter="Windows executables (*.exe)|*.exe",CheckFileExists=true,Multiselect=true};
