@@ -1,3 +1,6 @@
+/*
+ * Tests of family sync through the relay stand-in, and of invitations.
+ */
 using IxleTro.Core;
 
 namespace IxleTro.Tests;

@@ -1,3 +1,6 @@
+/*
+ * Tests of the offline licence token check.
+ */
 using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;

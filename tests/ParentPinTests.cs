@@ -1,3 +1,6 @@
+/*
+ * Tests of creating and unlocking the parent PIN, its lockout and its stored state.
+ */
 using IxleTro.Core;
 
 namespace IxleTro.Tests;

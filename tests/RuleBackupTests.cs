@@ -1,3 +1,6 @@
+/*
+ * Tests of sealing and opening rule backups.
+ */
 using System.Security.Cryptography;
 using IxleTro.Core;
 

@@ -1,3 +1,6 @@
+/*
+ * Tests of the schedules behind ActiveSchedules and of Schedule.IsValid.
+ */
 using IxleTro.Core;
 
 namespace IxleTro.Tests;

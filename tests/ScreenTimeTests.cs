@@ -1,3 +1,6 @@
+/*
+ * Tests of crediting screen time per app and day, and of totals read back from settings.
+ */
 using IxleTro.Core;
 
 namespace IxleTro.Tests;
