@@ -15,6 +15,8 @@ internal static class ForegroundMonitor
 
     private const uint QueryLimitedInformation = 0x1000;
     private const int Minimize = 6;
+    /// <summary>Reused by every tick: only the monitor on the UI thread reads the foreground app.</summary>
+    private static readonly char[] ImagePath = new char[32768];
 
     /// <summary>Null when no window is in front or its process isn't one of the applications.</summary>
     public static ForegroundApp? ReadSelected(HashSet<string> applications)
@@ -25,10 +27,9 @@ internal static class ForegroundMonitor
         if (process == 0) return null;
         try
         {
-            var buffer = new char[32768];
-            var length = buffer.Length;
-            if (!QueryFullProcessImageNameW(process, 0, buffer, ref length)) return null;
-            var path = new string(buffer, 0, length);
+            var length = ImagePath.Length;
+            if (!QueryFullProcessImageNameW(process, 0, ImagePath, ref length)) return null;
+            var path = new string(ImagePath, 0, length);
             return applications.Contains(path) ? new ForegroundApp(window, path) : null;
         }
         finally { CloseHandle(process); }
