@@ -228,7 +228,7 @@ public partial class MainWindow:Window{
         if(finding==null){SafetyFeedback.Text="No known warning signs were found. Ask a trusted adult if you’re unsure.";return;}
         SafetyFeedback.Text=finding.Category+" · "+finding.Advice;
         if(settings.Link is not{IsParent:false}child||linkBusy)return;
-        if(MessageBox.Show(this,"Send only the alert category to the paired parent?",finding.Category,MessageBoxButton.OKCancel)!=MessageBoxResult.OK)return;
+        if(MessageBox.Show(this,"Send only the alert category to the paired parent?",finding.Category,MessageBoxButton.OKCancel)!=MessageBoxResult.OK||settings.Link?.Id!=child.Id||linkBusy)return;
         await FamilyAction(async()=>{await child.SendStatus("Safety alert · "+finding.Category,"safety");SafetyFeedback.Text="Alert sent to the paired parent.";});
     }
     private async void AskAssistant(object sender,RoutedEventArgs e){
@@ -454,7 +454,7 @@ public partial class MainWindow:Window{
                 if(!parentUnlocked||version!=lockVersion)return;
                 await File.WriteAllBytesAsync(picker.FileName,data);RulesFeedback.Text="Encrypted backup saved.";
             }
-        }catch(Exception error)when(error is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or ArgumentException or System.Text.Json.JsonException){RulesFeedback.Text="The backup couldn’t be opened or saved. Check the file and passphrase.";}
+        }catch(Exception error)when(error is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or ArgumentException or System.Text.Json.JsonException or InvalidDataException){RulesFeedback.Text="The backup couldn’t be opened or saved. Check the file and passphrase.";}
     }
     /// <summary>
     /// An empty daily limit means none; website rules are one per line, blank lines dropped.
