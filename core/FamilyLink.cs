@@ -53,7 +53,7 @@ public sealed record FamilyLink(Uri Relay, string Id, string Secret, string Key,
     /// current, since app paths belong to each PC; on the parent, the newest message of each kind
     /// as one line of ChildReport, and no rules.
     /// </summary>
-    public async Task<(FamilyLink, FamilyRules?)> Receive(FamilyRules current)
+    public async Task<(FamilyLink Link, FamilyRules? Rules)> Receive(FamilyRules current)
     {
         if (!IsParent)
         {

@@ -41,7 +41,8 @@ public sealed record FamilyRules(Schedule Bedtime, Schedule School, string[] App
         new Schedule(new TimeOnly(8, 0), new TimeOnly(15, 0), ScheduleDays.Weekdays, false), [], null, null);
 
     public string[] ActiveSchedules(DateTime now) =>
-        [.. new[] { ("Bedtime", Bedtime), ("School hours", School) }.Where(item => item.Item2.Covers(now)).Select(item => item.Item1)];
+        [.. new[] { (Name: "Bedtime", Schedule: Bedtime), (Name: "School hours", Schedule: School) }
+            .Where(item => item.Schedule.Covers(now)).Select(item => item.Name)];
 
     /// <summary>
     /// Checks rules from a backup or the relay as LocalSettings.Load checks saved ones: both

@@ -26,7 +26,7 @@ public sealed record ParentPin(byte[] Salt, byte[] Hash, int Failures = 0, DateT
     }
 
     /// <summary>The message is null when the PIN is right; a locked gate refuses even the right PIN.</summary>
-    public (ParentPin, string?) TryUnlock(string pin, DateTimeOffset now)
+    public (ParentPin Pin, string? Error) TryUnlock(string pin, DateTimeOffset now)
     {
         if (LockedUntil > now) return (this, $"Too many wrong PINs. Try again in {Minutes(LockedUntil.Value - now)}.");
         if (CryptographicOperations.FixedTimeEquals(Derive(pin, Salt), Hash)) return (this with { Failures = 0, LockedUntil = null }, null);

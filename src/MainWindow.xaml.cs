@@ -158,15 +158,15 @@ public partial class MainWindow:Window{
         try{
             // Each branch yields the PIN state to store and an error message, which is null on
             // success.
-            var update=await Task.Run(()=>knownPin is null?(ParentPin.Create(pin),(string?)null):knownPin.TryUnlock(pin,DateTimeOffset.UtcNow));
+            var update=await Task.Run(()=>knownPin is null?(ParentPin.Create(pin),null):knownPin.TryUnlock(pin,DateTimeOffset.UtcNow));
             // A lock during the check discards the outcome, so an earlier attempt can't open a
             // relocked editor.
             if(version!=lockVersion)return;
-            var updated=settings with{Pin=update.Item1};
+            var updated=settings with{Pin=update.Pin};
             // The returned PIN state is saved before the message is examined, so it persists even
             // when the PIN is rejected.
             store.Save(updated);settings=updated;
-            if(update.Item2!=null){PinFeedback.Text=update.Item2;return;}
+            if(update.Error!=null){PinFeedback.Text=update.Error;return;}
             parentUnlocked=true;Gate.Visibility=Visibility.Collapsed;RulesEditor.Visibility=Visibility.Visible;RulesFeedback.Text="";
             // Every editor field is refilled from saved settings, which drops any unsaved edits
             // from an earlier unlock.

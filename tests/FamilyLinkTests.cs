@@ -28,7 +28,7 @@ public class FamilyLinkTests
         Assert.Equal(45, rules!.DailyMinutes);
         Assert.Equal(childRules.Applications, rules.Applications);
         await received.Acknowledge();
-        Assert.Null((await received.Receive(childRules)).Item2);
+        Assert.Null((await received.Receive(childRules)).Rules);
 
         await received.SendStatus("first", "device");
         await received.SendStatus("Safety alert · Secrets", "safety");
@@ -37,7 +37,7 @@ public class FamilyLinkTests
         Assert.Null(none);
         Assert.Equal("Safety alert · Secrets\nsecond", parentAfter.ChildReport);
         await parentAfter.Acknowledge();
-        Assert.Equal("", (await parentAfter.Receive(FamilyRules.Default)).Item1.ChildReport);
+        Assert.Equal("", (await parentAfter.Receive(FamilyRules.Default)).Link.ChildReport);
 
         await Assert.ThrowsAsync<HttpRequestException>(() => FamilyLink.Join(parent.Invite()).Register());
         await Assert.ThrowsAsync<HttpRequestException>(() => parent.Publish(published, 10));

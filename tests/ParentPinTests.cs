@@ -26,10 +26,10 @@ public class ParentPinTests
     public void RepeatedFailuresLockEvenTheRightPinUntilTheWaitHasPassed()
     {
         var pin = ParentPin.Create("24682468");
-        for (var i = 0; i < 5; i++) pin = pin.TryUnlock("00000000", Now).Item1;
+        for (var i = 0; i < 5; i++) pin = pin.TryUnlock("00000000", Now).Pin;
         var (locked, message) = pin.TryUnlock("24682468", Now.AddMinutes(1));
         Assert.Equal("Too many wrong PINs. Try again in 4 minutes.", message);
-        Assert.Null(locked.TryUnlock("24682468", Now.AddMinutes(5)).Item2);
+        Assert.Null(locked.TryUnlock("24682468", Now.AddMinutes(5)).Error);
     }
 
     [Theory]
