@@ -20,9 +20,8 @@ internal static class PassphraseWindow
         var action = new Button { Content = "Continue", IsDefault = true, HorizontalAlignment = HorizontalAlignment.Left };
         action.Click += (_, _) =>
         {
-            var length = box.Password.Length;
             // A short entry leaves the dialog open and replaces the hint with an error text.
-            if (length is >= 12 and <= 128) window.DialogResult = true;
+            if (box.Password.Length is >= 12 and <= 128) window.DialogResult = true;
             else message.Text = "Enter a passphrase with at least 12 characters.";
         };
         panel.Children.Add(label);
